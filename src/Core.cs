@@ -1,0 +1,29 @@
+using BepInEx.Configuration;
+using HarmonyLib;
+using Jotunn.Configs;
+using Jotunn.Entities;
+using Jotunn.Extensions;
+using Jotunn.Managers;
+using Jotunn.Utils;
+using UnityEngine;
+
+namespace RuneStorage
+{
+    /// <summary>
+    /// Members have no explicit values and number from 0 in declared order, so reordering them
+    /// changes their values.
+    /// </summary>
+    internal enum RuneStorageTransferKind
+    {
+        DepositAll,
+        DepositIdentity,
+        DepositExact,
+        Withdraw
+    }
+
+    internal enum RuneStorageUpgradeSource
+    {
+        Core,
+        Player
+    }
+}
