@@ -105,6 +105,7 @@ namespace RuneStorage
             _view = PanelView.Storage;
             _root.SetActive(true);
             GUIManager.BlockInput(true);
+            SetStatus(string.Empty);
             Refresh();
         }
 
