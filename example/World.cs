@@ -47,9 +47,8 @@ namespace RuneStorage.Example
                 Click("Close");
             }
 
-            PieceTable hammer = PieceManager.Instance.GetPieceTable("Hammer");
-            Build("terminal", hammer.m_pieces.FirstOrDefault(piece => piece.name == "piece_runestorage_terminal"), new Vector3(0f, 0f, 0f));
-            Build("core", hammer.m_pieces.FirstOrDefault(piece => piece.name == "piece_runestorage_core"), new Vector3(3f, 0f, 0f));
+            Build("terminal", HammerPiece("piece_runestorage_terminal"), new Vector3(0f, 0f, 0f));
+            Build("core", HammerPiece("piece_runestorage_core"), new Vector3(3f, 0f, 0f));
             Build("chest", Prefab("piece_chest_wood"), new Vector3(-3f, 0f, 0f));
             Build("workbench", Prefab("piece_workbench"), new Vector3(0f, 0f, 3f));
             Build("forge", Prefab("forge"), new Vector3(3f, 0f, 3f));
@@ -102,6 +101,9 @@ namespace RuneStorage.Example
 
         public static GameObject Prefab(string name) => PrefabManager.Cache.GetPrefab<GameObject>(name);
 
+        public static GameObject HammerPiece(string name) =>
+            PieceManager.Instance.GetPieceTable("Hammer").m_pieces.FirstOrDefault(piece => piece.name == name);
+
         public Container ContainerOf(string name) => Pieces[name].GetComponent<Container>();
 
         public void SetLocal(Player player)
@@ -122,10 +124,11 @@ namespace RuneStorage.Example
             return item;
         }
 
-        public GameObject Build(string name, GameObject prefab, Vector3 position)
+        /// <summary>The host builds a piece: a new one, or one loaded from its saved ZDO.</summary>
+        public GameObject Build(string name, GameObject prefab, Vector3 position, ZDO saved = null)
         {
             ZRoutedRpc.instance.m_id = HostPeer;
-            GameObject built = ZNetScene.instance.CreateObject(prefab, position);
+            GameObject built = ZNetScene.instance.CreateObject(prefab, position, saved);
             built.GetComponent<Piece>().m_creator = Host.GetPlayerID();
             ZRoutedRpc.instance.m_id = Player.m_localPlayer == Guest ? GuestPeer : HostPeer;
             SessionObjects.Add(built);

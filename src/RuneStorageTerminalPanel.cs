@@ -103,6 +103,9 @@ namespace RuneStorage
             _player = player;
             _terminal = terminal;
             _view = PanelView.Storage;
+            _stationGroup = null;
+            _outputToCore = true;
+            _upgradeSource = RuneStorageUpgradeSource.Core;
             _root.SetActive(true);
             GUIManager.BlockInput(true);
             SetStatus(string.Empty);

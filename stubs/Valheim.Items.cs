@@ -101,6 +101,7 @@ public class Inventory
         m_inventory.FirstOrDefault(item => item.m_gridPos.x == x && item.m_gridPos.y == y);
 
     /// <summary>Fills stacks of the same kind first, then free slots; adds nothing unless all of it fits.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool AddItem(ItemDrop.ItemData item)
     {
         if (item == null || !CanAddItem(item, item.m_stack)) return false;
