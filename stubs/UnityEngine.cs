@@ -398,16 +398,30 @@ namespace UnityEngine
 
         private static readonly MethodInfo CloneMethod = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);
 
-        /// <summary>References to objects inside the copied hierarchy point at their copies, as Unity does.</summary>
+        /// <summary>
+        /// References to objects inside the copied hierarchy point at their copies, and arrays and
+        /// collections are copied, as Unity does; the copy shares no list with its original.
+        /// </summary>
         private static void Remap(Component copy, Dictionary<Object, Object> map)
         {
             for (Type type = copy.GetType(); type != typeof(Component) && type != null; type = type.BaseType)
             {
                 foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (field.GetValue(copy) is Object value && map.TryGetValue(value, out Object mapped)) field.SetValue(copy, mapped);
+                    object value = field.GetValue(copy);
+                    if (value is Object reference && map.TryGetValue(reference, out Object mapped)) field.SetValue(copy, mapped);
+                    else if (value is Array array) field.SetValue(copy, array.Clone());
+                    else if (value != null && value.GetType().Namespace == "System.Collections.Generic") field.SetValue(copy, CopyCollection(value));
                 }
             }
+        }
+
+        private static object CopyCollection(object collection)
+        {
+            Type type = collection.GetType();
+            ConstructorInfo copying = type.GetConstructors().First(constructor => constructor.GetParameters().Length == 1 &&
+                constructor.GetParameters()[0].ParameterType.IsInterface && constructor.GetParameters()[0].ParameterType.IsAssignableFrom(type));
+            return copying.Invoke(new[] { collection });
         }
 
         internal static void DestroyObject(GameObject gameObject)
