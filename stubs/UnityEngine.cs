@@ -10,8 +10,7 @@ namespace UnityEngine
 {
     public enum FindObjectsSortMode
     {
-        None,
-        InstanceID
+        None
     }
 
     [AttributeUsage(AttributeTargets.Field)]
@@ -291,11 +290,8 @@ namespace UnityEngine
         /// <summary>Work the engine does at the start of each frame, such as delivering network messages.</summary>
         public static event Action BeforeFrame;
 
-        public static int FrameCount { get; private set; }
-
         public static void RunFrame()
         {
-            FrameCount++;
             BeforeFrame?.Invoke();
             MonoBehaviour[] behaviours = Scene.ActiveBehaviours();
             foreach (MonoBehaviour behaviour in behaviours)
@@ -469,10 +465,7 @@ namespace UnityEngine
         public static Vector3 Max(Vector3 a, Vector3 b) => new Vector3(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z));
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
-        public static Vector3 operator -(Vector3 a) => new Vector3(-a.x, -a.y, -a.z);
         public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
-        public static Vector3 operator *(float d, Vector3 a) => a * d;
-        public static Vector3 operator /(Vector3 a, float d) => new Vector3(a.x / d, a.y / d, a.z / d);
 
         public override string ToString() =>
             string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2}, {2:F2})", x, y, z);

@@ -32,7 +32,7 @@ public class ZDO
 {
     private static uint s_nextId;
 
-    private long m_owner;
+    private readonly long m_owner;
     private readonly Dictionary<string, int> m_ints = new Dictionary<string, int>(StringComparer.Ordinal);
     private readonly Dictionary<string, string> m_strings = new Dictionary<string, string>(StringComparer.Ordinal);
 
@@ -45,8 +45,6 @@ public class ZDO
     public ZDOID m_uid;
 
     public long GetOwner() => m_owner;
-
-    public void SetOwner(long uid) => m_owner = uid;
 
     public bool GetInt(string name, out int value) => m_ints.TryGetValue(name, out value);
 
