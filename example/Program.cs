@@ -10,7 +10,7 @@ namespace RuneStorage.Example
             World world = new World();
             Console.WriteLine();
             Console.WriteLine("The host built a terminal, a Core, a chest, a workbench, a forge and a black forge nearby.");
-            Console.WriteLine("Commands: hover NAME | use NAME | remove NAME | screen | click LABEL | type FIELD TEXT | walk X Z | as host|guest | inventory | quit");
+            Console.WriteLine("Commands: hover NAME | use NAME | remove NAME | screen | click LABEL | type FIELD TEXT | walk X Z | as host|guest | inventory | reload | quit");
             Console.WriteLine("NAME is " + string.Join(", ", World.PieceNames) + ". You play the host.");
             string line;
             while ((line = Console.ReadLine()) != null && line.Trim() != "quit")

@@ -23,6 +23,7 @@ namespace RuneStorage.Example
         private static GameObject _gamePrefabs;
         private static GameObject _playerPrefab;
         private static readonly List<GameObject> SessionObjects = new List<GameObject>();
+        private readonly Dictionary<string, GameObject> _piecePrefabs = new Dictionary<string, GameObject>(StringComparer.OrdinalIgnoreCase);
 
         public World()
         {
@@ -133,6 +134,7 @@ namespace RuneStorage.Example
             ZRoutedRpc.instance.m_id = Player.m_localPlayer == Guest ? GuestPeer : HostPeer;
             SessionObjects.Add(built);
             Pieces[name] = built;
+            _piecePrefabs[name] = prefab;
             return built;
         }
 
@@ -178,8 +180,11 @@ namespace RuneStorage.Example
                 case "inventory":
                     output.Append(InventoryText());
                     break;
+                case "reload":
+                    output.AppendLine(Reload());
+                    break;
                 default:
-                    output.AppendLine("Unknown command. Commands: hover, use, remove NAME; screen; click LABEL; type FIELD TEXT; walk X Z; as host|guest; inventory; quit.");
+                    output.AppendLine("Unknown command. Commands: hover, use, remove NAME; screen; click LABEL; type FIELD TEXT; walk X Z; as host|guest; inventory; reload; quit.");
                     return output.ToString();
             }
 
@@ -255,6 +260,20 @@ namespace RuneStorage.Example
             UnityEngine.Object.Destroy(piece);
             Pieces.Remove(name);
             return "Removed the " + name + ".";
+        }
+
+        /// <summary>Saves the world and loads it again: each piece is built anew at its place from its own saved ZDO.</summary>
+        private string Reload()
+        {
+            foreach (KeyValuePair<string, GameObject> piece in Pieces.ToList())
+            {
+                ZDO saved = piece.Value.GetComponent<ZNetView>().GetZDO();
+                Vector3 position = piece.Value.transform.position;
+                UnityEngine.Object.Destroy(piece.Value);
+                Build(piece.Key, _piecePrefabs[piece.Key], position, saved);
+            }
+
+            return "The world was saved and loaded again.";
         }
 
         private static GameObject PanelRoot()

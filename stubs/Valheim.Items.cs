@@ -92,7 +92,6 @@ public class Inventory
     public void SetHeight(int height)
     {
         m_height = height;
-        Changed(true, false);
     }
 
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;

@@ -22,6 +22,16 @@ namespace RuneStorage.Tests
         }
 
         [Fact]
+        public void AnUpgradedCoreKeepsItsItemsWhenTheWorldLoadsAgain()
+        {
+            Run("use terminal", "click Deposit all", "click Upgrade", "click Upgrade the Core");
+
+            string reloaded = Run("reload", "use terminal");
+            Assert.Contains("RuneStorage Core, Tier II: 6 of 512 slots used", reloaded);
+            Assert.Equal((16, 32, 20), (Core.GetInventory().GetWidth(), Core.GetInventory().GetHeight(), Count(Core.GetInventory(), "BlackMetal")));
+        }
+
+        [Fact]
         public void PaidFromTheInventoryNeverTakesTheEquippedItemAndTierThreeNeedsTheBlackForge()
         {
             Assert.Contains("paid from your inventory.", Run("use terminal", "click Upgrade", "click Pay from your inventory", "click Upgrade the Core"));
