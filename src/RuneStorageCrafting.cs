@@ -192,7 +192,7 @@ namespace RuneStorage
                         : "Your inventory has no room for the complete output. No ingredients were used.";
                 }
 
-                var outputIdentity = RuneStorageItemGroups.GetIdentity(output);
+                var outputIdentity = GetStackIdentity(output);
                 // If consumption stops part way, whatever was taken is put back. A failed put-back
                 // leaves the Core read-only.
                 if (!TryConsumeIngredients(coreInventory, ingredients, out removed))
@@ -220,7 +220,7 @@ namespace RuneStorage
                 }
 
                 // AddItem's return value is not relied on alone. The destination is counted by
-                // exact item identity before and after, and the craft succeeds only if exactly
+                // the key AddItem stacks on before and after, and the craft succeeds only if exactly
                 // recipe.m_amount arrived. A true result with a short count is treated as a
                 // failure, and so is a false result with items present.
                 var actuallyAdded = CountExactIdentity(destination, outputIdentity) - outputBefore;
@@ -620,7 +620,7 @@ namespace RuneStorage
             }
 
             return inventory.GetAllItems()
-                .Where(item => string.Equals(RuneStorageItemGroups.GetIdentity(item), identity, StringComparison.Ordinal))
+                .Where(item => string.Equals(GetStackIdentity(item), identity, StringComparison.Ordinal))
                 .Sum(item => (long)Math.Max(0, item.m_stack));
         }
 
@@ -634,7 +634,7 @@ namespace RuneStorage
             var before = CountExactIdentity(inventory, identity);
             var remaining = requested;
             foreach (var item in inventory.GetAllItems()
-                .Where(candidate => string.Equals(RuneStorageItemGroups.GetIdentity(candidate), identity, StringComparison.Ordinal))
+                .Where(candidate => string.Equals(GetStackIdentity(candidate), identity, StringComparison.Ordinal))
                 .ToArray())
             {
                 if (remaining <= 0)
@@ -968,6 +968,15 @@ namespace RuneStorage
             // The length prefix keeps names that contain '|' or digits from colliding. For
             // example, "$item_wood" at world level 0 becomes "10:$item_wood|0".
             return sharedName.Length.ToString(CultureInfo.InvariantCulture) + ":" + sharedName + "|" + worldLevel.ToString(CultureInfo.InvariantCulture);
+        }
+
+        private static string GetStackIdentity(ItemDrop.ItemData item)
+        {
+            // AddItem stacks by name, quality and world level alone, so an output that merges into
+            // a stack with another crafter or durability is still counted as delivered.
+            return item == null || item.m_shared == null || string.IsNullOrEmpty(item.m_shared.m_name)
+                ? null
+                : GetIngredientIdentity(item.m_shared.m_name, item.m_worldLevel) + "|" + item.m_quality.ToString(CultureInfo.InvariantCulture);
         }
 
         private static ItemDrop.ItemData CreateOutput(Recipe recipe, Player player)

@@ -242,7 +242,7 @@ public class Inventory
 
     private static bool SameKind(ItemDrop.ItemData stack, ItemDrop.ItemData item) =>
         stack.m_shared.m_name == item.m_shared.m_name && stack.m_quality == item.m_quality &&
-        stack.m_worldLevel == item.m_worldLevel && stack.m_crafterID == item.m_crafterID && !stack.m_equipped;
+        stack.m_worldLevel == item.m_worldLevel && !stack.m_equipped;
 
     public override string ToString() => m_name;
 }

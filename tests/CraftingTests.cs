@@ -28,6 +28,7 @@ namespace RuneStorage.Tests
         {
             Run("use terminal", "click Deposit all", "click Crafting", "click Workbench");
             Assert.Contains("Status: Crafted FineWood x2 to the Core.", Run("click Craft FineWood"));
+            Assert.Equal((32, 36), (Count(Core.GetInventory(), "FineWood"), Count(Core.GetInventory(), "Wood")));
 
             string screen = Run("remove workbench", "click Workbench", "screen");
             Assert.Contains("No Workbench within crafting range", screen);
