@@ -95,6 +95,10 @@ namespace RuneStorage.Tests
             Assert.Contains("The core can't be removed.", refused);
             Assert.Contains("[Host is told] This RuneStorage Core still holds items. Empty it before removing it.", refused);
 
+            World.Pieces["core"].GetComponent<ZNetView>().GetZDO().Set(CoreTierRuntime.TierZdoKey, 7);
+            Assert.Contains("The core can't be removed.", Run("reload", "remove core"));
+            World.Pieces["core"].GetComponent<ZNetView>().GetZDO().Set(CoreTierRuntime.TierZdoKey, 1);
+            Run("reload");
             Core.GetInventory().GetAllItems().Clear();
             Assert.Contains("Removed the core.", Run("remove core"));
         }
