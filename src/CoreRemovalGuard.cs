@@ -38,11 +38,12 @@ namespace RuneStorage
             if (root == null) return false;
             // The marker is searched on the object itself, then its children, then its parents, so
             // both the Piece and the Container patch find it.
-            if ((root.GetComponent<RuneStorageCoreMarker>() ?? root.GetComponentInChildren<RuneStorageCoreMarker>(true) ?? root.GetComponentInParent<RuneStorageCoreMarker>()) == null) return false;
+            RuneStorageCoreMarker marker = root.GetComponent<RuneStorageCoreMarker>() ?? root.GetComponentInChildren<RuneStorageCoreMarker>(true) ?? root.GetComponentInParent<RuneStorageCoreMarker>();
+            if (marker == null) return false;
             Container container = root.GetComponent<Container>() ?? root.GetComponentInChildren<Container>(true);
             if (container == null) return false;
             // A Core whose load was refused keeps its items only in its saved data, so it is not removed.
-            if (CoreTierRuntime.FindMarker(container)?.IsReadOnly == true) return true;
+            if (marker.IsReadOnly) return true;
             Inventory inventory = container.GetInventory();
             // A null inventory, or entries with a zero stack, do not block removal.
             return inventory != null && inventory.GetAllItems().Any(item => item != null && item.m_stack > 0);
