@@ -1,6 +1,5 @@
 using System.Linq;
 using HarmonyLib;
-using UnityEngine;
 
 namespace RuneStorage
 {

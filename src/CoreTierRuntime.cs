@@ -1,5 +1,4 @@
 using RuneStorage.Core;
-using UnityEngine;
 
 namespace RuneStorage
 {

@@ -3,7 +3,6 @@ using BepInEx;
 using BepInEx.Logging;
 using HarmonyLib;
 using Jotunn.Managers;
-using UnityEngine;
 
 namespace RuneStorage
 {

@@ -1,12 +1,4 @@
 using System.Collections.Generic;
-using BepInEx;
-using BepInEx.Configuration;
-using HarmonyLib;
-using Jotunn.Configs;
-using Jotunn.Entities;
-using Jotunn.Extensions;
-using Jotunn.Managers;
-using Jotunn.Utils;
 using UnityEngine;
 
 namespace RuneStorage

@@ -1,12 +1,3 @@
-using BepInEx.Configuration;
-using HarmonyLib;
-using Jotunn.Configs;
-using Jotunn.Entities;
-using Jotunn.Extensions;
-using Jotunn.Managers;
-using Jotunn.Utils;
-using UnityEngine;
-
 namespace RuneStorage
 {
     /// <summary>

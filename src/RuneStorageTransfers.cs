@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using HarmonyLib;
-using Jotunn.Utils;
 using UnityEngine;
 
 namespace RuneStorage

@@ -69,11 +69,3 @@ namespace BepInEx.Logging
         }
     }
 }
-
-namespace BepInEx.Configuration
-{
-    /// <summary>The mod names this namespace in its usings only.</summary>
-    public sealed class ConfigFile
-    {
-    }
-}

@@ -80,22 +80,6 @@ namespace Jotunn.Entities
     }
 }
 
-namespace Jotunn.Extensions
-{
-    /// <summary>The mod names this namespace in its usings only.</summary>
-    public static class GameObjectExtension
-    {
-    }
-}
-
-namespace Jotunn.Utils
-{
-    /// <summary>The mod names this namespace in its usings only.</summary>
-    public static class AssetUtils
-    {
-    }
-}
-
 namespace Jotunn.Managers
 {
     public static class PrefabManager

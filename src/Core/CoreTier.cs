@@ -1,11 +1,3 @@
-using HarmonyLib;
-using Jotunn.Configs;
-using Jotunn.Entities;
-using Jotunn.Extensions;
-using Jotunn.Managers;
-using System.Runtime.CompilerServices;
-using UnityEngine;
-
 namespace RuneStorage.Core
 {
     internal readonly struct TierUpgradeRequirement
