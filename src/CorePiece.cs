@@ -88,7 +88,7 @@ namespace RuneStorage
             int height;
             // The prefab is always sized to Tier I. At load time PrepareInventoryForLoad only adds
             // rows and requires the same width, so every tier must share Tier I's width.
-            if (!CoreTierCapacity.TryGetDimensions(1, out width, out height))
+            if (!CoreTierCapacity.TryGetDimensions(CoreTierRuntime.InitialTier, out width, out height))
             {
                 Plugin.Log.LogError("Tier I RuneStorage Core dimensions are missing; refusing to register the Core.");
                 return;

@@ -26,7 +26,7 @@ namespace RuneStorage
 
             PrefabManager.OnVanillaPrefabsAvailable += RegisterPrefabContent;
             Jotunn.Managers.GUIManager.OnCustomGUIAvailable += RuneStorageTerminalPanel.OnCustomGUIAvailable;
-            Log.LogInfo("RuneStorage 0.1.0 loaded; Core Container safeguards patched and waiting for verified vanilla prefabs.");
+            Log.LogInfo(NAME + " " + VERSION + " loaded; Core Container safeguards patched and waiting for verified vanilla prefabs.");
         }
 
         private void RegisterPrefabContent()

@@ -189,7 +189,7 @@ namespace RuneStorage
             List<RuneStorageTerminalMarker> matches = new List<RuneStorageTerminalMarker>();
             foreach (RuneStorageTerminalMarker candidate in FindObjectsByType<RuneStorageTerminalMarker>(FindObjectsSortMode.None))
             {
-                if (candidate == null || Vector3.Distance(player.transform.position, candidate.transform.position) > 5f) continue;
+                if (candidate == null || Vector3.Distance(player.transform.position, candidate.transform.position) > RuneStorageCoreAccess.TerminalUseDistance) continue;
                 if (RuneStorageCoreAccess.TryResolve(player, candidate, out RuneStorageCoreMarker core, out _, out _) && core == this) matches.Add(candidate);
             }
             if (matches.Count == 1) { terminal = matches[0]; reason = null; return true; }
@@ -240,9 +240,9 @@ namespace RuneStorage
     {
         internal static int CurrentTier(ZDO zdo)
         {
-            return zdo != null && zdo.GetInt("RuneStorageCoreTier", out int tier)
+            return zdo != null && zdo.GetInt(CoreTierRuntime.TierZdoKey, out int tier)
                 ? tier
-                : 1;
+                : CoreTierRuntime.InitialTier;
         }
 
         internal static string ItemNameOf(ItemDrop.ItemData item)
@@ -265,7 +265,7 @@ namespace RuneStorage
         internal static string Describe(Container core, Player player, int currentTier, RuneStorageUpgradeSource source)
         {
             CoreTierCapacity.TryGetSlotCount(currentTier, out int currentSlots);
-            if (currentTier >= 3)
+            if (currentTier >= CoreTierUpgrades.MaxTier)
                 return $"The Core is at its highest tier: Tier {CoreTierUpgrades.RomanNumeral(currentTier)}, {currentSlots} slots.";
             int nextTier = currentTier + 1;
             if (!CoreTierUpgrades.TryGetUpgrade(nextTier, out string station, out TierUpgradeRequirement[] requirements)
@@ -345,7 +345,7 @@ namespace RuneStorage
             Inventory inventory = core.GetInventory();
             if (inventory == null) return "The Core's inventory is not ready. Nothing was upgraded.";
             int currentTier = CurrentTier(zdo);
-            if (currentTier >= 3) return $"The Core is already at Tier {CoreTierUpgrades.RomanNumeral(currentTier)}.";
+            if (currentTier >= CoreTierUpgrades.MaxTier) return $"The Core is already at Tier {CoreTierUpgrades.RomanNumeral(currentTier)}.";
             int nextTier = currentTier + 1;
             if (!CoreTierUpgrades.IsNextTier(currentTier, nextTier)
                 || !CoreTierUpgrades.TryGetUpgrade(nextTier, out string station, out TierUpgradeRequirement[] requirements)
@@ -393,7 +393,7 @@ namespace RuneStorage
                     foreach (TierUpgradeRequirement requirement in requirements) ConsumeItems(payment, requirement.ItemName, requirement.Amount, excludeEquipped);
                     RuneStorageTransfers.NotifyChanged(payment);
                 }
-                zdo.Set("RuneStorageCoreTier", nextTier);
+                zdo.Set(CoreTierRuntime.TierZdoKey, nextTier);
                 // Only ever grow, so a Core larger than its saved tier keeps its extra rows.
                 if (inventory.GetHeight() < height) inventory.SetHeight(height);
                 Plugin.Log.LogInfo($"RuneStorage Core upgraded to Tier {tierLabel} ({width * height} slots), paid from {SourceLabel(source)}.");

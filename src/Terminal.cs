@@ -47,7 +47,7 @@ namespace RuneStorage
     {
         private const string PieceName = "piece_runestorage_terminal";
         private const string VisualAssetName = "Terminal2_Visual";
-        private const string VisualInstanceName = "RuneStorage_Terminal_Visual";
+        internal const string VisualInstanceName = "RuneStorage_Terminal_Visual";
         private const string IconAssetPath = "Assets/RuneStorage/Terminal/Icons/RuneStorage_Terminal_Icon.png";
         private const string BundleResourceSuffix = ".Assets.AssetBundles.runestorage_terminal";
         private static bool _registered;
@@ -81,7 +81,7 @@ namespace RuneStorage
             Sprite icon = _visualBundle.LoadAsset<Sprite>(IconAssetPath);
             if (visualSource == null)
             {
-                Plugin.Log.LogError("RuneStorage terminal visual 'Terminal2_Visual' was not found in the embedded AssetBundle.");
+                Plugin.Log.LogError("RuneStorage terminal visual '" + VisualAssetName + "' was not found in the embedded AssetBundle.");
                 return;
             }
 
@@ -318,8 +318,7 @@ namespace RuneStorage
 
             if (_visual == null)
             {
-                // This name must match VisualInstanceName, or the fallback lookup finds nothing.
-                _visual = transform.Find("RuneStorage_Terminal_Visual");
+                _visual = transform.Find(TerminalPiece.VisualInstanceName);
                 if (_visual == null)
                 {
                     _passesRemaining = 0;
