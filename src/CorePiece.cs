@@ -49,11 +49,9 @@ namespace RuneStorage
                 return;
             }
 
-            string resultPrefabName = PieceName;
-            string repairPrefabName = basePrefabName;
             // The Core is built from the verified base prefab under its own PieceName. The base is
             // where the inherited Container and Piece come from.
-            CustomPiece core = new CustomPiece(resultPrefabName, repairPrefabName, new PieceConfig
+            CustomPiece core = new CustomPiece(PieceName, basePrefabName, new PieceConfig
             {
                 PieceTable = "Hammer",
                 Category = "RuneStorage",

@@ -25,7 +25,7 @@ namespace RuneStorage
             _harmony.PatchAll(Assembly.GetExecutingAssembly());
 
             PrefabManager.OnVanillaPrefabsAvailable += RegisterPrefabContent;
-            Jotunn.Managers.GUIManager.OnCustomGUIAvailable += RuneStorageTerminalPanel.OnCustomGUIAvailable;
+            GUIManager.OnCustomGUIAvailable += RuneStorageTerminalPanel.OnCustomGUIAvailable;
             Log.LogInfo(NAME + " " + VERSION + " loaded; Core Container safeguards patched and waiting for verified vanilla prefabs.");
         }
 
@@ -63,7 +63,7 @@ namespace RuneStorage
         private void OnDestroy()
         {
             PrefabManager.OnVanillaPrefabsAvailable -= RegisterPrefabContent;
-            Jotunn.Managers.GUIManager.OnCustomGUIAvailable -= RuneStorageTerminalPanel.OnCustomGUIAvailable;
+            GUIManager.OnCustomGUIAvailable -= RuneStorageTerminalPanel.OnCustomGUIAvailable;
             RuneStorageTerminalPanel.Shutdown();
             _harmony?.UnpatchSelf();
         }

@@ -1074,7 +1074,7 @@ namespace RuneStorage
                             break;
                         }
 
-                        var amount = (int)Math.Min(remaining, item.m_stack);
+                        var amount = Math.Min(remaining, item.m_stack);
                         if (amount <= 0)
                         {
                             continue;

@@ -100,7 +100,7 @@ namespace RuneStorage
             if (coreStacks.Count == 0) return "That item changed or is no longer stored. The list has been refreshed.";
             if (expectedQuantity >= 0 && available != expectedQuantity) return "The stored quantity changed (now " + available + "). The list has been refreshed; try again.";
 
-            int target = (int)Math.Min((long)amount, available);
+            int target = (int)Math.Min(amount, available);
             int maxStack = coreStacks[0].m_shared.m_maxStackSize;
             StorageTransferPlan playerPlan = StorageTransferPlanner.Plan(playerInventory.GetWidth(), playerInventory.GetHeight(), CellsOf(playerInventory),
                 new[] { new StorageChunk(0, identity, maxStack, target) });
@@ -194,7 +194,7 @@ namespace RuneStorage
                         message = "The stored quantity changed (now " + available + "). The list has been refreshed; try again.";
                         return;
                     }
-                    int target = (int)Math.Min((long)amount, available);
+                    int target = (int)Math.Min(amount, available);
                     if (target <= 0) { message = "Enter an amount greater than zero."; return; }
                     string encoded = SerializeItems(CopiesFromCore(coreStacks, target));
                     if (encoded == null) { message = "These items could not be packaged for transfer. No items were moved."; return; }
@@ -214,8 +214,7 @@ namespace RuneStorage
                 }
                 string shortfall;
                 int[] accepted = CommitDepositToCore(coreInventory, items, kind != RuneStorageTransferKind.DepositExact, out shortfall);
-                long depositedTotal = accepted.Sum();
-                ok = depositedTotal > 0;
+                ok = accepted.Sum() > 0;
                 responsePayload = EncodeAccepted(accepted);
                 message = ok ? DepositMessage(accepted, null, shortfall) : shortfall ?? "The Core could not accept these items. No items were moved.";
             }
