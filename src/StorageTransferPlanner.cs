@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 
 namespace RuneStorage
 {
@@ -69,7 +71,7 @@ namespace RuneStorage
     internal sealed class StorageTransferPlan
     {
         internal StorageTransferPlan(
-            System.Collections.Generic.IReadOnlyList<StoragePlacement> placements,
+            IReadOnlyList<StoragePlacement> placements,
             int[] requestedByChunk,
             int[] plannedByChunk)
         {
@@ -78,11 +80,11 @@ namespace RuneStorage
             PlannedByChunk = plannedByChunk;
         }
 
-        internal System.Collections.Generic.IReadOnlyList<StoragePlacement> Placements { get; }
+        internal IReadOnlyList<StoragePlacement> Placements { get; }
         internal int[] RequestedByChunk { get; }
         internal int[] PlannedByChunk { get; }
-        internal int TotalRequested => System.Linq.Enumerable.Sum(RequestedByChunk);
-        internal int TotalPlanned => System.Linq.Enumerable.Sum(PlannedByChunk);
+        internal int TotalRequested => RequestedByChunk.Sum();
+        internal int TotalPlanned => PlannedByChunk.Sum();
         internal bool IsComplete => TotalPlanned == TotalRequested;
     }
 
@@ -95,8 +97,8 @@ namespace RuneStorage
         internal static StorageTransferPlan Plan(
             int width,
             int height,
-            System.Collections.Generic.IEnumerable<StorageCell> occupiedCells,
-            System.Collections.Generic.IReadOnlyList<StorageChunk> chunks)
+            IEnumerable<StorageCell> occupiedCells,
+            IReadOnlyList<StorageChunk> chunks)
         {
             if (width <= 0 || height <= 0)
             {
@@ -109,8 +111,8 @@ namespace RuneStorage
             }
 
             // Keyed by row-major index, so the key alone fixes reading order.
-            var cells = new System.Collections.Generic.Dictionary<int, SimulatedCell>();
-            foreach (StorageCell cell in occupiedCells ?? System.Linq.Enumerable.Empty<StorageCell>())
+            var cells = new Dictionary<int, SimulatedCell>();
+            foreach (StorageCell cell in occupiedCells ?? Enumerable.Empty<StorageCell>())
             {
                 if (cell.X >= 0 && cell.Y >= 0 && cell.X < width && cell.Y < height)
                 {
@@ -123,7 +125,7 @@ namespace RuneStorage
                 }
             }
 
-            var placements = new System.Collections.Generic.List<StoragePlacement>();
+            var placements = new List<StoragePlacement>();
             var requested = new int[chunks.Count];
             var planned = new int[chunks.Count];
 
@@ -141,10 +143,7 @@ namespace RuneStorage
                 int remaining = chunk.Amount;
                 // Sorting by row and then column visits partial stacks in reading order. This
                 // includes cells that earlier chunks filled in this same plan.
-                foreach (int key in System.Linq.Enumerable.ToArray(
-                    System.Linq.Enumerable.ThenBy(
-                        System.Linq.Enumerable.OrderBy(cells.Keys, k => k / width),
-                        k => k % width)))
+                foreach (int key in cells.Keys.OrderBy(k => k / width).ThenBy(k => k % width).ToArray())
                 {
                     if (remaining <= 0)
                     {
