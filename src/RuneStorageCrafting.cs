@@ -19,7 +19,7 @@ namespace RuneStorage
             }
 
             var nearbyLevels = new Dictionary<string, int>(StringComparer.Ordinal);
-            List<CraftingStation> sceneFallback = null;
+            List<CraftingStation> sceneStations = null;
             // Nearby levels are cached per station identity. Every recipe group for the same
             // station then shares one scan result.
             int GetNearbyLevel(CraftingStation station)
@@ -29,7 +29,7 @@ namespace RuneStorage
                 {
                     // The scene scan is filled once lazily and passed by ref. GetStationGroups and
                     // the catalog log reuse a single FindObjectsByType call.
-                    level = FindBestNearbyLevel(core, terminal, station, ref sceneFallback);
+                    level = FindBestNearbyLevel(core, terminal, station, ref sceneStations);
                     nearbyLevels.Add(identity, level);
                 }
 
@@ -62,7 +62,7 @@ namespace RuneStorage
                 group.SourceRecipes.Add(recipe);
             }
 
-            LogCraftingCatalog(player, core, terminal, groups.Values, ref sceneFallback);
+            LogCraftingCatalog(player, core, terminal, groups.Values, ref sceneStations);
             // Case-insensitive name order is used for display. The ordinal identity breaks ties so
             // the order stays stable.
             return groups.Values
@@ -689,28 +689,28 @@ namespace RuneStorage
                 item.m_worldLevel == ingredient.WorldLevel;
         }
 
-        private static List<CraftingStation> FindNearbyStations(RuneStorageCoreMarker core, RuneStorageTerminalMarker terminal, CraftingStation requiredStation, ref List<CraftingStation> sceneFallback)
+        private static List<CraftingStation> FindNearbyStations(RuneStorageCoreMarker core, RuneStorageTerminalMarker terminal, CraftingStation requiredStation, ref List<CraftingStation> sceneStations)
         {
             if (core == null || terminal == null || requiredStation == null)
             {
                 return new List<CraftingStation>();
             }
 
-            if (sceneFallback == null)
+            if (sceneStations == null)
             {
-                sceneFallback = UnityEngine.Object.FindObjectsByType<CraftingStation>(FindObjectsSortMode.None).ToList();
+                sceneStations = UnityEngine.Object.FindObjectsByType<CraftingStation>(FindObjectsSortMode.None).ToList();
             }
 
             // Only active components of the same station type within range are kept, with
             // duplicates removed.
-            return sceneFallback.Where(station => station != null && station.isActiveAndEnabled && SameStationType(station, requiredStation) &&
+            return sceneStations.Where(station => station != null && station.isActiveAndEnabled && SameStationType(station, requiredStation) &&
                 IsWithinRuneStorageCraftingRange(station, requiredStation, core, terminal)).Distinct().ToList();
         }
 
-        private static int FindBestNearbyLevel(RuneStorageCoreMarker core, RuneStorageTerminalMarker terminal, CraftingStation requiredStation, ref List<CraftingStation> sceneFallback)
+        private static int FindBestNearbyLevel(RuneStorageCoreMarker core, RuneStorageTerminalMarker terminal, CraftingStation requiredStation, ref List<CraftingStation> sceneStations)
         {
             var level = 0;
-            foreach (var station in FindNearbyStations(core, terminal, requiredStation, ref sceneFallback))
+            foreach (var station in FindNearbyStations(core, terminal, requiredStation, ref sceneStations))
             {
                 // The best level among nearby stations of the type is kept, and 0 means none is in
                 // range.
@@ -724,8 +724,8 @@ namespace RuneStorage
         {
             // The scene is rescanned at craft time instead of reusing catalog levels, so stations
             // removed or built since the list opened are seen.
-            List<CraftingStation> sceneFallback = null;
-            foreach (var station in FindNearbyStations(core, terminal, requiredStation, ref sceneFallback))
+            List<CraftingStation> sceneStations = null;
+            foreach (var station in FindNearbyStations(core, terminal, requiredStation, ref sceneStations))
             {
                 if (station.GetLevel(true) >= requiredLevel)
                 {
@@ -822,11 +822,11 @@ namespace RuneStorage
             return delta.magnitude;
         }
 
-        private static void LogCraftingCatalog(Player player, RuneStorageCoreMarker core, RuneStorageTerminalMarker terminal, IEnumerable<RuneStorageCraftingStationGroup> groups, ref List<CraftingStation> sceneFallback)
+        private static void LogCraftingCatalog(Player player, RuneStorageCoreMarker core, RuneStorageTerminalMarker terminal, IEnumerable<RuneStorageCraftingStationGroup> groups, ref List<CraftingStation> sceneStations)
         {
-            if (sceneFallback == null)
+            if (sceneStations == null)
             {
-                sceneFallback = UnityEngine.Object.FindObjectsByType<CraftingStation>(FindObjectsSortMode.None).ToList();
+                sceneStations = UnityEngine.Object.FindObjectsByType<CraftingStation>(FindObjectsSortMode.None).ToList();
             }
 
             var list = groups.ToList();
@@ -852,7 +852,7 @@ namespace RuneStorage
             var detectedStationTypes = string.Join(", ", list
                 .Where(group => group.RequiresStation && group.NearbyLevel > 0)
                 .Select(group => group.DisplayName + " Lv." + group.NearbyLevel));
-            var nearestSamples = string.Join("; ", sceneFallback
+            var nearestSamples = string.Join("; ", sceneStations
                 .Where(station => station != null)
                 .Select(station => new
                 {
@@ -873,7 +873,7 @@ namespace RuneStorage
                 $"learned no-station recipes={learnedNoStationRecipes.Count}: " +
                 (string.IsNullOrEmpty(handCraftingSamples) ? "none" : handCraftingSamples) + "; " +
                 "detected station types: " + (string.IsNullOrEmpty(detectedStationTypes) ? "none" : detectedStationTypes) + "; " +
-                $"scene CraftingStation components={sceneFallback.Count}; " +
+                $"scene CraftingStation components={sceneStations.Count}; " +
                 $"Core={core.transform.position}, Terminal={terminal.transform.position}; " +
                 "nearest components: " + (string.IsNullOrEmpty(nearestSamples) ? "none" : nearestSamples) + ".");
         }
